@@ -55,7 +55,7 @@ public static class SrtDocumentService
         payload = (payload ?? string.Empty).TrimStart('\uFEFF').Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
         // Cues are separated by blank or whitespace-only lines, so cue text can never contain an
         // empty line. One would start a new chunk and fail as a bad timing line.
-        var chunks = Regex.Split(payload.Trim('\n'), @"\n[ \t]*\n+");
+        var chunks = Regex.Split(payload.Trim('\n'), @"\n(?:[ \t]*\n)+");
         var cues = new List<SubtitleCue>();
 
         foreach (var chunk in chunks)

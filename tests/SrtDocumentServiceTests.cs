@@ -22,7 +22,7 @@ public sealed class SrtDocumentServiceTests : IDisposable
     [Fact]
     public void Load_NumbersCuesFromOne_WithOptionalIndexBomAndAnyLineEnd()
     {
-        var path = Write("in.srt", "\uFEFF7\r\n00:00:01,000 --> 00:00:02,5 X1:10\r\nHello\r\nworld\r\n\r\n00:00:03.000 --> 00:00:04,000\rBye\r");
+        var path = Write("in.srt", "\uFEFF7\r\n00:00:01,000 --> 00:00:02,5 X1:10\r\nHello\r\nworld\r\n \r\n\t\r\n00:00:03.000 --> 00:00:04,000\rBye\r");
 
         var document = SrtDocumentService.Load(new EditorResultDescriptor { OutputPath = path });
 
