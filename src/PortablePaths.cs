@@ -16,9 +16,9 @@ public static class PortablePaths
         var portableRoot = Path.Combine(root, "Subtitle Studio");
         var portableModels = Path.Combine(app, "Models", "Qwen");
         var portablePython = Path.Combine(app, "Runtime", "qwen-env", "Scripts", "python.exe");
-        var portablePythonD = Path.Combine(portableRoot, "Runtime", "qwen-env", "Scripts", "python.exe");
+        var portableRootPython = Path.Combine(portableRoot, "Runtime", "qwen-env", "Scripts", "python.exe");
         var portableWorker = Path.Combine(app, "Backend", "worker.py");
-        var portableWorkerD = Path.Combine(portableRoot, "Backend", "worker.py");
+        var portableRootWorker = Path.Combine(portableRoot, "Backend", "worker.py");
         if (string.IsNullOrWhiteSpace(settings.ModelsRoot) ||
             settings.ModelsRoot.Contains("CodexPortable", StringComparison.OrdinalIgnoreCase))
         {
@@ -28,15 +28,15 @@ public static class PortablePaths
             settings.RuntimePythonPath.Contains("CodexPortable", StringComparison.OrdinalIgnoreCase))
         {
             // The drive-root path is used even when neither copy exists.
-            settings.RuntimePythonPath = File.Exists(portablePython) ? portablePython : portablePythonD;
+            settings.RuntimePythonPath = File.Exists(portablePython) ? portablePython : portableRootPython;
         }
         if (string.IsNullOrWhiteSpace(settings.WorkerPath) ||
             settings.WorkerPath.Contains("CodexPortable", StringComparison.OrdinalIgnoreCase))
         {
             settings.WorkerPath = File.Exists(portableWorker)
                 ? portableWorker
-                : File.Exists(portableWorkerD)
-                    ? portableWorkerD
+                : File.Exists(portableRootWorker)
+                    ? portableRootWorker
                     : FindWorker(portableRoot);
         }
     }
