@@ -94,18 +94,18 @@ public static class SettingsStore
     /// </summary>
     private static void SeedKnownModels(StudioSettings settings)
     {
-        var pairs = new (string name, string kind, string path)[]
+        var knownModels = new (string name, string kind, string path)[]
         {
             ("Qwen3-ASR-1.7B", "asr", Path.Combine(settings.ModelsRoot, "Qwen3-ASR-1.7B")),
             ("Qwen3-ASR-0.6B", "asr", Path.Combine(settings.ModelsRoot, "Qwen3-ASR-0.6B")),
             ("Qwen3 Forced Aligner 0.6B", "aligner", Path.Combine(settings.ModelsRoot, "Qwen3-ForcedAligner-0.6B")),
             ("Qwen3 4B Instruct 2507", "translator", Path.Combine(settings.ModelsRoot, "Qwen3-4B-Instruct-2507"))
         };
-        foreach (var pair in pairs)
+        foreach (var model in knownModels)
         {
-            if (Directory.Exists(pair.path) && !settings.Models.Any(x => SamePath(x.Path, pair.path)))
+            if (Directory.Exists(model.path) && !settings.Models.Any(x => SamePath(x.Path, model.path)))
             {
-                settings.Models.Add(new ModelEntry { Name = pair.name, Kind = pair.kind, Path = pair.path });
+                settings.Models.Add(new ModelEntry { Name = model.name, Kind = model.kind, Path = model.path });
             }
         }
         settings.SelectedAsrId ??= settings.Models.FirstOrDefault(x => x.Kind == "asr")?.Id;
