@@ -243,11 +243,11 @@ public static class SrtDocumentService
 
         try
         {
-            var fraction = (long)decimal.Round(seconds * 1000m, 0, MidpointRounding.AwayFromZero);
+            var secondsMilliseconds = (long)decimal.Round(seconds * 1000m, 0, MidpointRounding.AwayFromZero);
             milliseconds = parts.Length switch
             {
-                1 => fraction,
-                _ => checked(hours * 3600000 + minutes * 60000 + fraction)
+                1 => secondsMilliseconds,
+                _ => checked(hours * 3600000 + minutes * 60000 + secondsMilliseconds)
             };
             return milliseconds >= 0;
         }
@@ -325,8 +325,8 @@ public static class SrtDocumentService
         }
     }
 
-    private static InvalidDataException ParseError(string? sourceName, int cue, string detail)
+    private static InvalidDataException ParseError(string? sourceName, int cueNumber, string detail)
     {
-        return new InvalidDataException($"Could not parse SRT{(string.IsNullOrWhiteSpace(sourceName) ? string.Empty : " “" + Path.GetFileName(sourceName) + "”")}, cue {cue}: {detail}.");
+        return new InvalidDataException($"Could not parse SRT{(string.IsNullOrWhiteSpace(sourceName) ? string.Empty : " “" + Path.GetFileName(sourceName) + "”")}, cue {cueNumber}: {detail}.");
     }
 }
